@@ -144,8 +144,8 @@ namespace Sellerix.Redis.Cache
                     // Inner keys that were listed before but are not in the new set have their
                     // records deleted. Except compares the T values and drops duplicates.
                     var removeKeys = oldKeys.Except(keys);
-                    // Remove also deletes the stored key list, so the StringSet below must run
-                    // after this to write the new list back.
+                    // Remove also writes the key list without them; the StringSet below then
+                    // writes the new list.
                     Remove(removeKeys, redisDb);
                 }
             }
@@ -242,9 +242,8 @@ namespace Sellerix.Redis.Cache
             foreach (T key in innerKeys)
                 Remove(key, redisDb, false);
 
-            // This deletes the list of inner keys itself. After a bulk remove, GetInnerKeys
-            // returns an empty set until the list is written again.
-            RemoveKeys(redisDb);
+            // The list of inner keys is written once, without the removed keys.
+            redisDb.StringSet(GetInnerKey(), GetInnerKeys(redisDb).Except(innerKeys).ToList().ToBytes());
         }
 
         /// <summary>
@@ -260,7 +259,7 @@ namespace Sellerix.Redis.Cache
             // returns false and leaves the list as it is.
             if (redisDb.KeyDelete(GetKey(innerKey)))
             {
-                // The bulk Remove passes false here and clears the whole list once at the end,
+                // The bulk Remove passes false here and rewrites the list once at the end,
                 // instead of rewriting it for every key.
                 if (withInnerKey)
                     UpdateInnerKeys(GetInnerKeys(redisDb).Where(x => !x.Equals(innerKey)).ToList(), redisDb);

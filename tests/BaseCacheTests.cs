@@ -161,7 +161,7 @@ namespace Sellerix.Redis.Cache.Tests
         }
 
         [Fact]
-        public void RemoveMany_DeletesRecordsAndKeyList_RemoveKeysOnlyTheList()
+        public void RemoveMany_DeletesRecordsAndDropsThemFromList_RemoveKeysOnlyTheList()
         {
             var cache = Fresh(9);
             cache.TryUpdate(ItemsOf(1, 2, 3), db, 1, out _);
@@ -169,8 +169,8 @@ namespace Sellerix.Redis.Cache.Tests
             cache.Remove([1, 2], db);
             Assert.False(cache.TryGet(1, out _, db));
             Assert.False(cache.TryGet(2, out _, db));
-            Assert.True(cache.TryGet(3, out _, db));
-            Assert.Empty(cache.GetInnerKeys(db));
+            Assert.Equal([3], cache.GetInnerKeys(db));
+            Assert.Equal([ItemOf(3)], cache.Get(db));
 
             cache.TryUpdate(ItemsOf(3), db, 2, out _);
             Assert.True(cache.RemoveKeys(db));
