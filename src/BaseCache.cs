@@ -132,11 +132,11 @@ namespace Sellerix.Redis.Cache
         /// <param name="redisDb">Подключение к Redis</param>
         /// <returns>Статус обновления</returns>
         private bool UpdateInnerKeys(List<T> keys, IDatabase redisDb)
-                        {
-                // A failure while reading or removing the old keys is swallowed, so the new key
-                // list is still written.
-                try
-                {
+        {
+            // A failure while reading or removing the old keys is swallowed, so the new key
+            // list is still written.
+            try
+            {
                 //  проверка на удаление значений
                 var oldKeys = GetInnerKeys(redisDb);
                 if (oldKeys != null)
@@ -149,10 +149,10 @@ namespace Sellerix.Redis.Cache
                     Remove(removeKeys, redisDb);
                 }
             }
-            catch (Exception) 
-            { 
+            catch (Exception)
+            {
             }
-            
+
             //  обновление списка внутренних ключей
             return redisDb.StringSet(GetInnerKey(), keys.ToBytes());
         }
@@ -267,7 +267,7 @@ namespace Sellerix.Redis.Cache
                 return true;
             }
             return false;
-    }
+        }
 
         /// <summary>
         /// Очистить все значения кэша на БД
